@@ -1,7 +1,6 @@
 // The host example: it does the loader's and the game's part around the plug-in, on the stand-ins in stubs/, reading
 // one command a line from standard input (the README lists them).
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -100,8 +99,7 @@ namespace RepoGrowth.Example
                         + $"cursor {Cursor.lockState}, visible {Cursor.visible}\n"
                         + $"game input held: director {GameDirector.instance.inputDisabledUntil > now}, controller {PlayerController.instance.inputDisabledUntil > now}, movement {input.movementDisabledAt == now}, aiming {input.aimingDisabledAt == now}";
                 case "stats":
-                    var tables = typeof(StatsManager).GetFields().Where(f => f.FieldType == typeof(Dictionary<string, int>));
-                    return string.Concat(tables.Select(f => f.Name + ":" + string.Concat(((Dictionary<string, int>)f.GetValue(stats)).Select(e => $" {e.Key}={e.Value}")) + "\n"))
+                    return string.Concat(stats.Tables.Select(t => t.Key + ":" + string.Concat(t.Value.Select(e => $" {e.Key}={e.Value}")) + "\n"))
                         + "live:" + string.Concat(pun.live.Select(e => $" {e.Key}={e.Value}"));
                 default: throw new ArgumentException("unknown command " + a[0]);
             }

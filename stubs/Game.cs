@@ -59,7 +59,8 @@ public class StatsManager : MonoBehaviour
     public string saveFolder = "saves";
     private void Awake() { instance = this; }
 
-    private Dictionary<string, Dictionary<string, int>> Tables
+    /// <summary>The four upgrade tables by field name.</summary>
+    public Dictionary<string, Dictionary<string, int>> Tables
     {
         get
         {
@@ -110,7 +111,7 @@ public class ExtractionPoint : MonoBehaviour
     public bool stateStart;
     /// <summary>Runs on every frame of the complete state; the first run ends the state's start.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StateComplete() { if (stateStart) stateStart = false; }
+    public void StateComplete() { stateStart = false; }
 }
 
 public class EnemyParent : MonoBehaviour { }
