@@ -102,7 +102,7 @@ namespace RepoGrowth
             }
             // Exactly one matching ChangeLevel overload must exist, otherwise the plugin stays
             // off.
-            var localMethods = typeof(RunManager).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(m =>
+            var changeLevelOverloads = typeof(RunManager).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(m =>
                 m.Name == "ChangeLevel" && m.GetParameters().Any(p => p.Name == "_completedLevel" && p.ParameterType == typeof(bool)) &&
                 m.GetParameters().Any(p => p.Name == "_levelFailed" && p.ParameterType == typeof(bool))).ToArray();
             var save = AccessTools.Method(typeof(StatsManager), "SaveGame", new[] { typeof(string) });
@@ -110,7 +110,7 @@ namespace RepoGrowth
             var reset = AccessTools.Method(typeof(StatsManager), "ResetAllStats", Type.EmptyTypes);
             // If any required member is missing, nothing is patched and ready stays false, so
             // every handler does nothing.
-            if (localMethods.Length != 1 || save == null || load == null || reset == null || upgrades.Any(x => x == null) || dictionaries.Any(x => x == null))
+            if (changeLevelOverloads.Length != 1 || save == null || load == null || reset == null || upgrades.Any(x => x == null) || dictionaries.Any(x => x == null))
             {
                 Logger.LogError("Unsupported REPO API; no changes made.");
                 return;
@@ -118,7 +118,7 @@ namespace RepoGrowth
             harmony = new Harmony("den.repo.growth");
             try
             {
-                harmony.Patch(localMethods[0], prefix: new HarmonyMethod(typeof(Plugin), "BeforeChange"));
+                harmony.Patch(changeLevelOverloads[0], prefix: new HarmonyMethod(typeof(Plugin), "BeforeChange"));
                 harmony.Patch(save, prefix: new HarmonyMethod(typeof(Plugin), "BeforeSave"), finalizer: new HarmonyMethod(typeof(Plugin), "AfterOperation"));
                 foreach (var m in new[] { load, reset })
                 {
