@@ -24,7 +24,7 @@ namespace RepoGrowth
         private static Plugin self;
         private readonly Dictionary<string, Profile> profiles = new Dictionary<string, Profile>();
         private readonly Dictionary<string, Applied> applied = new Dictionary<string, Applied>();
-        private readonly HashSet<string> requests = new HashSet<string>();
+        private readonly HashSet<string> receivedAwards = new HashSet<string>();
         private readonly string[] labels = { "Strength", "Max HP", "Stamina", "Sprint Speed" };
         private readonly string[] methods = { "UpgradePlayerGrabStrength", "UpgradePlayerHealth", "UpgradePlayerEnergy", "UpgradePlayerSprintSpeed" };
         private readonly string[] fields = { "playerUpgradeStrength", "playerUpgradeHealth", "playerUpgradeStamina", "playerUpgradeSpeed" };
@@ -453,9 +453,9 @@ namespace RepoGrowth
             // Only events from the current master client are accepted.
             if (e.Code != AwardEvent || !ready || blocked || !PhotonNetwork.InRoom || PhotonNetwork.MasterClient == null || e.Sender != PhotonNetwork.MasterClient.ActorNumber) return;
             // After 100,000 recorded awards every further award is ignored until the room changes.
-            if (!(e.CustomData is object[] d) || d.Length != 5 || !object.Equals(d[0], Protocol) || !(d[1] is string id) || id != LocalId() || !(d[2] is int amount) || amount <= 0 || amount > 10000 || !(d[3] is string guid) || guid.Length != 32 || !(d[4] is string reason) || reason.Length > 80 || requests.Count >= 100000) return;
+            if (!(e.CustomData is object[] d) || d.Length != 5 || !object.Equals(d[0], Protocol) || !(d[1] is string id) || id != LocalId() || !(d[2] is int amount) || amount <= 0 || amount > 10000 || !(d[3] is string guid) || guid.Length != 32 || !(d[4] is string reason) || reason.Length > 80 || receivedAwards.Count >= 100000) return;
             // Sender plus guid deduplicates reliable resends.
-            if (!requests.Add(e.Sender + ":" + guid)) return;
+            if (!receivedAwards.Add(e.Sender + ":" + guid)) return;
             try { Credit(id, amount, reason); }
             catch (Exception ex) { Logger.LogError(ex); }
         }
@@ -465,7 +465,7 @@ namespace RepoGrowth
             if (!ready) return;
             string current = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Name : "";
             // A new room clears dedupe keys and forces the profile to be published again.
-            if (room != current) { room = current; requests.Clear(); published = ""; originalMaster = PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null ? PhotonNetwork.MasterClient.ActorNumber : 0; }
+            if (room != current) { room = current; receivedAwards.Clear(); published = ""; originalMaster = PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null ? PhotonNetwork.MasterClient.ActorNumber : 0; }
             // A master switch within the same room suspends growth for good; only a successful
             // host load or reset clears it.
             if (PhotonNetwork.InRoom && PhotonNetwork.MasterClient != null && PhotonNetwork.MasterClient.ActorNumber != originalMaster) blocked = true;
