@@ -278,7 +278,7 @@ namespace RepoGrowth
             // Only the local player's own profile is ever credited, and only 1..10000 XP at a
             // time.
             if (!ValidId(id) || id != LocalId() || amount <= 0 || amount > 10000) return;
-            var p = Get(id); int xp = p.XP, un = p.Unspent, level = p.Level, progress = p.Progress;
+            var p = Get(id); int xp = p.XP, unspent = p.Unspent, level = p.Level, progress = p.Progress;
             p.XP = Math.Min(100000000, xp + amount);
             // Progress only grows by what XP actually gained, so once XP hits its 100,000,000 cap
             // no more levels come. Example with Step 200 and increase 50: level 1, Progress 180,
@@ -293,7 +293,7 @@ namespace RepoGrowth
             }
             // If the file write fails, all four fields are reverted so memory never runs ahead of
             // disk.
-            if (!Save()) { p.XP = xp; p.Unspent = un; p.Level = level; p.Progress = progress; return; }
+            if (!Save()) { p.XP = xp; p.Unspent = unspent; p.Level = level; p.Progress = progress; return; }
             Logger.LogInfo(reason + " +" + amount + " XP"); PublishLocal();
         }
 
@@ -303,8 +303,8 @@ namespace RepoGrowth
             if (view == null || view.Owner == null || !view.Owner.CustomProperties.TryGetValue(ProfileKey, out raw) || !(raw is string text)) return false;
             // Property format is "id,xp,unspent,p0,p1,p2,p3". The id must match the avatar's own
             // Steam id.
-            var s = text.Split(','); if (s.Length != 7 || s[0] != id || !ValidId(id) || !int.TryParse(s[1], out int xp) || xp < 0 || xp > 100000000 || !int.TryParse(s[2], out int un) || un < 0 || un > 2000000) return false;
-            var item = new Profile { XP = xp, Unspent = un };
+            var s = text.Split(','); if (s.Length != 7 || s[0] != id || !ValidId(id) || !int.TryParse(s[1], out int xp) || xp < 0 || xp > 100000000 || !int.TryParse(s[2], out int unspent) || unspent < 0 || unspent > 2000000) return false;
+            var item = new Profile { XP = xp, Unspent = unspent };
             for (int i = 0; i < 4; i++) if (!int.TryParse(s[i + 3], out item.Permanent[i]) || item.Permanent[i] < 0 || item.Permanent[i] > 1000) return false;
             p = item; return true;
         }
