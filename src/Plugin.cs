@@ -216,10 +216,10 @@ namespace RepoGrowth
 
         private static void ExtractBefore(ExtractionPoint __instance, out int __state)
         {
-            __state = 0; bool done;
+            __state = 0;
             // Only the call made while stateStart is still true is recorded. ExtractAfter then
             // awards each extraction point once per scene; 0 means nothing to award.
-            try { if (self != null && self.ActiveHost && SemiFunc.RunIsLevel() && __instance != null && self.extractionStart.GetValue(__instance) is bool start) done = start; else done = false; if (done) __state = __instance.GetInstanceID(); }
+            try { if (self != null && self.ActiveHost && SemiFunc.RunIsLevel() && __instance != null && self.extractionStart.GetValue(__instance) is bool start && start) __state = __instance.GetInstanceID(); }
             catch (Exception e) { self?.Logger.LogWarning(e); }
         }
         private static void ExtractAfter(int __state)
@@ -257,10 +257,9 @@ namespace RepoGrowth
                 if (id == local) { Credit(id, amount, reason); continue; }
                 if (!PhotonNetwork.InRoom) continue;
                 var view = player.GetComponent<PhotonView>();
-                Profile verified;
                 // Remote players only get XP if they publish a valid profile, i.e. they run a
                 // matching protocol.
-                if (view == null || view.Owner == null || !TryRemote(player, id, out verified)) continue;
+                if (view == null || view.Owner == null || !TryRemote(player, id, out _)) continue;
                 // Payload order is protocol, id, amount, guid, reason, and OnNetworkEvent checks
                 // exactly this. The guid lets the receiver drop a resent award.
                 PhotonNetwork.RaiseEvent(AwardEvent, new object[] { Protocol, id, amount, Guid.NewGuid().ToString("N"), reason }, new RaiseEventOptions { TargetActors = new[] { view.OwnerActorNr } }, SendOptions.SendReliable);
