@@ -346,32 +346,21 @@ namespace RepoGrowth
                 // If it does, something else removed them, so all growth stops; only a successful
                 // host load or reset clears blocked again.
                 if (current < record.Count) { blocked = true; Logger.LogError("Upgrade ledger mismatch; progression suspended until next game reset."); return; }
-                
-                // Check if we need more points
                 int pointsNeeded = Mathf.Min(20, p.Permanent[b] - record.Count);
                 // At most 20 upgrade calls per branch per pass; a larger backlog is applied over
                 // later ticks.
                 if (pointsNeeded <= 0) continue;
-                
                 for (int i = 0; i < pointsNeeded; i++)
                 {
                     // Each upgrade call must raise the stat by exactly one. Count is raised before
                     // the call so an exception leaves it matching what actually changed.
                     int before = dict[id];
-                    int expected = before + 1;
-                    
-                    // Count before increment
                     record.Count++;
-                    
-                    // Apply upgrade
                     try { var m = upgrades[b]; m.Invoke(PunManager.instance, m.GetParameters().Length == 2 ? new object[] { id, 1 } : new object[] { id }); }
                     catch (Exception e) { if (dict[id] == before) record.Count--; blocked = true; Logger.LogError(e); return; }
-                    
-                    // Check result
-                    int after = dict[id];
                     // Any other change means the upgrade method behaves differently than assumed.
                     // The count is rolled back and growth is suspended rather than guessing.
-                    if (after != expected) { record.Count--; blocked = true; Logger.LogError("Unexpected upgrade change; progression suspended."); return; }
+                    if (dict[id] != before + 1) { record.Count--; blocked = true; Logger.LogError("Unexpected upgrade change; progression suspended."); return; }
                 }
             }
         }
