@@ -312,10 +312,10 @@ namespace RepoGrowth
         {
             if (!PhotonNetwork.InRoom || PhotonNetwork.LocalPlayer == null) return; string id = LocalId(); if (!ValidId(id)) return;
             var p = Get(id); string text = id + "," + p.XP + "," + p.Unspent + "," + string.Join(",", p.Permanent);
-            if (text == published) return; var player = PhotonNetwork.LocalPlayer;
+            if (text == published) return;
             var data = new Hashtable(); data.Add(ProfileKey, text);
             // published is set only on success, so a failed set is retried next tick.
-            if (player.SetCustomProperties(data)) published = text;
+            if (PhotonNetwork.LocalPlayer.SetCustomProperties(data)) published = text;
         }
 
         private IDictionary<string, int> Dict(int b)
@@ -523,7 +523,7 @@ namespace RepoGrowth
         private void OnGUI()
         {
             if (!ready || !show || !SkillArea()) return;
-            bool have; int[] v; have = ReadLocal(out v) && !blocked;
+            bool have = ReadLocal(out int[] v) && !blocked;
             if (!menu) { GUI.Box(new Rect(18, 75, 300, 74), ""); GUI.Label(new Rect(28, 80, 280, 22), have ? "GROWTH LV " + v[8] + "  EXP " + v[0] + "/" + v[6] : "GROWTH waiting / suspended"); GUI.Label(new Rect(28, 103, 280, 22), have ? "Skill points: " + v[1] + "  | F6: Skill Menu" : "F6: Skill Menu"); return; }
             // Draws the menu above other GUI; depth is restored in finally.
             int old = GUI.depth; GUI.depth = -100;
